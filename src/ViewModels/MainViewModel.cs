@@ -166,7 +166,7 @@ namespace TeldeRa.ViewModels
                     {
                         _ip4 = value;
                         OnPropertyChanged();
-                        Console.WriteLine("IP3 Property Changed: " + IP4.ToString());
+                        Console.WriteLine("IP4 Property Changed: " + IP4.ToString());
                     }
                     else
                     {
@@ -233,11 +233,11 @@ namespace TeldeRa.ViewModels
         }
 
         /// <summary>
-        /// Only the upper bound is checked, and values above 999 are rejected.
+        /// Values below 0 or above 999 are rejected.
         /// </summary>
         private bool CheckIPField(int user_entry)
         {
-            if (user_entry > 999)
+            if (user_entry < 0 || user_entry > 999)
             {
                 return false;
             }
@@ -797,7 +797,7 @@ namespace TeldeRa.ViewModels
                              @"  sed -i ""s/^\(supervisorctl start tcpserioEDGE[^|]*\)\(\s*||\s*true\)/\1 licence_man \2/"" ""$CFG""; " +
                              // For the wsrelay line: ensure "unit_mon " between "wsrelay" and "||"
                              @"grep -q ""^supervisorctl start wsrelay"" ""$CFG"" && " +
-                             @"  grep -q ""^supervisorctl start wsrelay.*\b unit_mon \b"" ""$CFG"" || " +
+                             @"  grep -q ""^supervisorctl start wsrelay.*\bunit_mon\b"" ""$CFG"" || " +
                              @"  sed -i ""s/^\(supervisorctl start wsrelay[^|]*\)\(\s*||\s*true\)/\1 unit_mon \2/"" ""$CFG""; " +
 
                              // Print the two start lines so the UI can show what changed
@@ -1057,8 +1057,8 @@ namespace TeldeRa.ViewModels
 
                                         SshCommand cmdresponse_fsync = client.RunCommand("fsync /usr/local/bin");
                                         SshCommand cmdresponse_fsync1 = client.RunCommand("fsync /etc/config");
-                                        SCPText = SCPText + "Flushing Buffers in /usr/local/bin/ - " + cmdresponse_fsync + "\n";
-                                        SCPText = SCPText + "Flushing Buffers in /etc/config/ - " + cmdresponse_fsync1 + "\n";
+                                        SCPText = SCPText + "Flushing Buffers in /usr/local/bin/ - " + cmdresponse_fsync.Result + "\n";
+                                        SCPText = SCPText + "Flushing Buffers in /etc/config/ - " + cmdresponse_fsync1.Result + "\n";
 
                                         // The install log is read only after a successful install.
                                         // On failure only stderr is shown.
