@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TeldeRa
+{
+    public partial class App : Application
+    {
+    }
+}
