@@ -472,12 +472,12 @@ namespace TeldeRa.ViewModels
         /// </summary>
         public async Task<Boolean> RedisWriteTaskAsync(SessionOptions sessionOptions, string cmd, String unit_type, SessionOptions? sessionOptions2 = null)
         {
-            await Task.Run(() =>
+            return await Task.Run(() =>
             {
 
                 using (Session session = new Session())
                 {
-                    var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
+                    using var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
                     client.Connect();
                     SCPText = "Writing Redis Information.\n" + "\n";
 
@@ -488,7 +488,6 @@ namespace TeldeRa.ViewModels
                 }
 
             });
-            return false;
 
         }
         /// <summary>
@@ -496,12 +495,12 @@ namespace TeldeRa.ViewModels
         /// </summary>
         public async Task<Boolean> RebootTaskAsync(SessionOptions sessionOptions, String unit_type, SessionOptions? sessionOptions2 = null)
         {
-            await Task.Run(() =>
+            return await Task.Run(() =>
             {
 
                 using (Session session = new Session())
                 {
-                    var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
+                    using var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
                     client.Connect();
                     SCPText = "Rebooting..\n" + "\n";
 
@@ -512,7 +511,6 @@ namespace TeldeRa.ViewModels
                 }
 
             });
-            return false;
 
         }
         /// <summary>
@@ -888,6 +886,7 @@ namespace TeldeRa.ViewModels
                     Console.WriteLine("Full image update from " + ext[unit_type] + " file.");
                     using (Session session = new Session())
                     {
+                        Boolean upgradeSent = false;
                         try
                         {
                             SshClient client = null;
@@ -917,6 +916,7 @@ namespace TeldeRa.ViewModels
                                         {
                                             try
                                             {
+                                                client?.Dispose();
                                                 client = new SshClient(sessionOptions2.HostName, sessionOptions2.UserName, sessionOptions2.Password);
                                                 client.Connect();
                                             }
@@ -942,6 +942,7 @@ namespace TeldeRa.ViewModels
                                         // For X3 and /tmp/unit_fw.itb this builds: fwtool -u
                                         // '/tmp/unit_fw.itb' --unmount-ubi-volume
                                         string commandvar = command[unit_type] + ShellQuote(base_folder + serverFileName) + flags[unit_type];
+                                        upgradeSent = true;
                                         var cmdresponse = (client2.RunCommand(commandvar));
                                         SCPText += cmdresponse.Result;
                                         // Success is decided from stderr text only, not from the
@@ -966,7 +967,9 @@ namespace TeldeRa.ViewModels
 
                                             }
                                             WaitState = false;
+                                            OPKGReturnStatus = "Image update initiated!";
                                             UpdateComplete = true;
+                                            result = true;
                                         }
                                         else
                                         {
@@ -983,18 +986,16 @@ namespace TeldeRa.ViewModels
                                                 break;
                                             }
                                             WaitState = false;
-                                            OPKGReturnStatus = "Image update initiated!";
                                             SCPText += "Failed to update firmware." + "\n\n";
                                             SCPText += cmdresponse.Error;
                                             UpdateComplete = true;
-                                            result = true;
                                         }
                                         client.Disconnect();
                                     }
                                 }
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (upgradeSent)
                         {
                             WaitState = false;
                             OPKGReturnStatus = "Image update initiated!";
