@@ -296,7 +296,7 @@ namespace TeldeRa.ViewModels
         public void InitTimerInstance()
         {
             _clockTimer.Interval = TimeSpan.FromSeconds(0.1);
-            _clockTimer.Tick += (e, s) => UpdateClock();
+            _clockTimer.Tick += (sender, args) => UpdateClock();
             _clockTimer.Start();
         }
         /// <summary>
@@ -847,7 +847,7 @@ namespace TeldeRa.ViewModels
         {
             // Drops the trailing slash for the sync commands, so "/tmp/" becomes "/tmp". This
             // relies on base_folder ending in exactly one '/'.
-            string base_folder2 = base_folder.Substring(0, base_folder.Length - 1);
+            string sync_folder = base_folder.Substring(0, base_folder.Length - 1);
 
             Dictionary<string, string> ext = new() {
                 { "X1", ".img.gz" },
@@ -937,13 +937,13 @@ namespace TeldeRa.ViewModels
                                         SCPText += "Flushing write buffer first.." + "\n\n";
                                         // For X3 this sends "sync  /tmp", since the dictionary
                                         // value already ends with a space.
-                                        client2.RunCommand(sync[unit_type]+" "+base_folder2);
+                                        client2.RunCommand(sync[unit_type]+" "+sync_folder);
                                         SCPText += "Starting image update." + "\n\n";
                                         // For X3 and /tmp/unit_fw.itb this builds: fwtool -u
                                         // '/tmp/unit_fw.itb' --unmount-ubi-volume
-                                        string commandvar = command[unit_type] + ShellQuote(base_folder + serverFileName) + flags[unit_type];
+                                        string upgradeCommand = command[unit_type] + ShellQuote(base_folder + serverFileName) + flags[unit_type];
                                         upgradeSent = true;
-                                        var cmdresponse = (client2.RunCommand(commandvar));
+                                        var cmdresponse = (client2.RunCommand(upgradeCommand));
                                         SCPText += cmdresponse.Result;
                                         // Success is decided from stderr text only, not from the
                                         // exit status. Both messages count as the image update
@@ -1034,7 +1034,7 @@ namespace TeldeRa.ViewModels
                                     SCPText += "Flushing write buffer first.." + "\n\n";
                                     // The .ipk path always uses fsync and only the first
                                     // credential set, whatever unit_type is.
-                                    client.RunCommand("fsync "+base_folder2);
+                                    client.RunCommand("fsync "+sync_folder);
                                     SCPText += "Starting install sequence." + "\n\n";
                                     // opkg stdout is redirected to the log file, so Result is
                                     // normally empty and the log is read back with cat after
