@@ -82,7 +82,7 @@ namespace TeldeRa.ViewModels
                     {
                         _ip1 = value;
                         OnPropertyChanged();
-                        Console.WriteLine("IP1 Property Changed: " + IP1.ToString());
+                        Console.WriteLine("IP1 Property Changed: " + IP1);
                     }
                     else
                     {
@@ -110,7 +110,7 @@ namespace TeldeRa.ViewModels
                     {
                         _ip2 = value;
                         OnPropertyChanged();
-                        Console.WriteLine("IP2 Property Changed: " + IP2.ToString());
+                        Console.WriteLine("IP2 Property Changed: " + IP2);
                     }
                     else
                     {
@@ -138,7 +138,7 @@ namespace TeldeRa.ViewModels
                     {
                         _ip3 = value;
                         OnPropertyChanged();
-                        Console.WriteLine("IP3 Property Changed: " + IP3.ToString());
+                        Console.WriteLine("IP3 Property Changed: " + IP3);
                     }
                     else
                     {
@@ -166,7 +166,7 @@ namespace TeldeRa.ViewModels
                     {
                         _ip4 = value;
                         OnPropertyChanged();
-                        Console.WriteLine("IP4 Property Changed: " + IP4.ToString());
+                        Console.WriteLine("IP4 Property Changed: " + IP4);
                     }
                     else
                     {
@@ -897,7 +897,7 @@ namespace TeldeRa.ViewModels
 
                                 foreach (TransferEventArgs transfer in TransferResult.Transfers)
                                 {
-                                    SCPText += string.Format("Firmware package updating on unit...please wait...\n");
+                                    SCPText += "Firmware package updating on unit...please wait...\n";
 
                                     WaitState = true;
                                     Boolean passed = true;
@@ -930,20 +930,18 @@ namespace TeldeRa.ViewModels
                                     }
 
                                     SCPReturnStatus = "Update Starting!";
-                                    // Disposing client2 also disposes client, since both refer to
-                                    // the same SshClient.
-                                    using (var client2 = client)
+                                    using (client)
                                     {
                                         SCPText += "Flushing write buffer first.." + "\n\n";
                                         // For X3 this sends "sync  /tmp", since the dictionary
                                         // value already ends with a space.
-                                        client2.RunCommand(sync[unit_type]+" "+sync_folder);
+                                        client.RunCommand(sync[unit_type]+" "+sync_folder);
                                         SCPText += "Starting image update." + "\n\n";
                                         // For X3 and /tmp/unit_fw.itb this builds: fwtool -u
                                         // '/tmp/unit_fw.itb' --unmount-ubi-volume
                                         string upgradeCommand = command[unit_type] + ShellQuote(base_folder + serverFileName) + flags[unit_type];
                                         upgradeSent = true;
-                                        var cmdresponse = (client2.RunCommand(upgradeCommand));
+                                        var cmdresponse = client.RunCommand(upgradeCommand);
                                         SCPText += cmdresponse.Result;
                                         // Success is decided from stderr text only, not from the
                                         // exit status. Both messages count as the image update
@@ -958,7 +956,7 @@ namespace TeldeRa.ViewModels
                                             {
                                                 SCPText += "Unit is now rebooting." + "\n\n";
                                                 Console.WriteLine("reboot");
-                                                cmdresponse = client2.RunCommand("reboot");
+                                                cmdresponse = client.RunCommand("reboot");
                                             }
                                             else
                                             {
@@ -1025,7 +1023,7 @@ namespace TeldeRa.ViewModels
                         {
                             foreach (TransferEventArgs transfer in TransferResult.Transfers)
                             {
-                                SCPText += string.Format("Firmware package updating on unit...please wait...\n");
+                                SCPText += "Firmware package updating on unit...please wait...\n";
 
                                 WaitState = true;
                                 using (var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password))
@@ -1039,10 +1037,10 @@ namespace TeldeRa.ViewModels
                                     // opkg stdout is redirected to the log file, so Result is
                                     // normally empty and the log is read back with cat after
                                     // success. Any text at all on stderr is treated as failure.
-                                    SshCommand cmdresponse = (
+                                    SshCommand cmdresponse =
                                         client.RunCommand(
                                               "opkg -V2 install " + ShellQuote(base_folder + serverFileName) +
-                                              " > " + ShellQuote(base_folder + serverFileName_trimmed + ".log")));
+                                              " > " + ShellQuote(base_folder + serverFileName_trimmed + ".log"));
                                     SCPText += cmdresponse.Result;
                                     if (!String.IsNullOrEmpty(cmdresponse.Error))
                                     {
