@@ -475,17 +475,14 @@ namespace TeldeRa.ViewModels
             return await Task.Run(() =>
             {
 
-                using (Session session = new Session())
-                {
-                    using var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
-                    client.Connect();
-                    SCPText = "Writing Redis Information.\n" + "\n";
+                using var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
+                client.Connect();
+                SCPText = "Writing Redis Information.\n" + "\n";
 
-                    var cmdResp = client.RunCommand(cmd);
-                    SCPText += cmdResp.Result;
+                var cmdResp = client.RunCommand(cmd);
+                SCPText += cmdResp.Result;
 
-                    return true; //task completed.
-                }
+                return true; //task completed.
 
             });
 
@@ -498,17 +495,14 @@ namespace TeldeRa.ViewModels
             return await Task.Run(() =>
             {
 
-                using (Session session = new Session())
-                {
-                    using var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
-                    client.Connect();
-                    SCPText = "Rebooting..\n" + "\n";
+                using var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
+                client.Connect();
+                SCPText = "Rebooting..\n" + "\n";
 
-                    var cmdResp = client.RunCommand("reboot");
-                    SCPText += cmdResp.Result;
+                var cmdResp = client.RunCommand("reboot");
+                SCPText += cmdResp.Result;
 
-                    return true; //task completed.
-                }
+                return true; //task completed.
 
             });
 
@@ -884,125 +878,122 @@ namespace TeldeRa.ViewModels
                 await Task.Run(() =>
                 {
                     Console.WriteLine("Full image update from " + ext[unit_type] + " file.");
-                    using (Session session = new Session())
+                    Boolean upgradeSent = false;
+                    try
                     {
-                        Boolean upgradeSent = false;
-                        try
+                        SshClient client = null;
+                        // With no recorded transfer this branch shows nothing and returns
+                        // false.
+                        if (TransferResult != null)
                         {
-                            SshClient client = null;
-                            // With no recorded transfer this branch shows nothing and returns
-                            // false.
-                            if (TransferResult != null)
+
+                            foreach (TransferEventArgs transfer in TransferResult.Transfers)
                             {
+                                SCPText += "Firmware package updating on unit...please wait...\n";
 
-                                foreach (TransferEventArgs transfer in TransferResult.Transfers)
+                                WaitState = true;
+                                Boolean passed = true;
+                                // Here any connect failure falls back to sessionOptions2 when
+                                // it is given. TransferTaskAsync retries only on "Access
+                                // denied".
+                                try
                                 {
-                                    SCPText += "Firmware package updating on unit...please wait...\n";
-
-                                    WaitState = true;
-                                    Boolean passed = true;
-                                    // Here any connect failure falls back to sessionOptions2 when
-                                    // it is given. TransferTaskAsync retries only on "Access
-                                    // denied".
-                                    try
+                                    client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
+                                    client.Connect();
+                                }
+                                catch (Exception ex1)
+                                {
+                                    passed = false;
+                                    if (sessionOptions2 != null)
                                     {
-                                        client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password);
-                                        client.Connect();
-                                    }
-                                    catch (Exception ex1)
-                                    {
-                                        passed = false;
-                                        if (sessionOptions2 != null)
+                                        try
                                         {
-                                            try
-                                            {
-                                                client?.Dispose();
-                                                client = new SshClient(sessionOptions2.HostName, sessionOptions2.UserName, sessionOptions2.Password);
-                                                client.Connect();
-                                            }
-                                            catch (Exception ex2)
-                                            {
-                                                throw ex2;
-                                            }
-                                            passed = true;
+                                            client?.Dispose();
+                                            client = new SshClient(sessionOptions2.HostName, sessionOptions2.UserName, sessionOptions2.Password);
+                                            client.Connect();
                                         }
-                                        if (passed == false) { throw ex1; }
-                                    }
-
-                                    SCPReturnStatus = "Update Starting!";
-                                    using (client)
-                                    {
-                                        SCPText += "Flushing write buffer first.." + "\n\n";
-                                        // For X3 this sends "sync  /tmp", since the dictionary
-                                        // value already ends with a space.
-                                        client.RunCommand(sync[unit_type]+" "+sync_folder);
-                                        SCPText += "Starting image update." + "\n\n";
-                                        // For X3 and /tmp/unit_fw.itb this builds: fwtool -u
-                                        // '/tmp/unit_fw.itb' --unmount-ubi-volume
-                                        string upgradeCommand = command[unit_type] + ShellQuote(base_folder + serverFileName) + flags[unit_type];
-                                        upgradeSent = true;
-                                        var cmdresponse = client.RunCommand(upgradeCommand);
-                                        SCPText += cmdresponse.Result;
-                                        // Success is decided from stderr text only, not from the
-                                        // exit status. Both messages count as the image update
-                                        // having started, and only X3 is sent an explicit reboot
-                                        // afterwards.
-                                        if (cmdresponse.Error.Contains("Firmware upgrade completed OK") ||
-                                            (cmdresponse.Error.Contains("Command failed: ubus call system sysupgrade ")))
+                                        catch (Exception ex2)
                                         {
-                                            Console.WriteLine(cmdresponse.Result);
-                                            SCPText += "Image Update Started!: " + cmdresponse.Result;
-                                            if (unit_type == "X3")
-                                            {
-                                                SCPText += "Unit is now rebooting." + "\n\n";
-                                                Console.WriteLine("reboot");
-                                                cmdresponse = client.RunCommand("reboot");
-                                            }
-                                            else
-                                            {
-                                                SCPText += "Success - unit now rebooting." + "\n\n";
+                                            throw ex2;
+                                        }
+                                        passed = true;
+                                    }
+                                    if (passed == false) { throw ex1; }
+                                }
 
-
-                                            }
-                                            WaitState = false;
-                                            OPKGReturnStatus = "Image update initiated!";
-                                            UpdateComplete = true;
-                                            result = true;
+                                SCPReturnStatus = "Update Starting!";
+                                using (client)
+                                {
+                                    SCPText += "Flushing write buffer first.." + "\n\n";
+                                    // For X3 this sends "sync  /tmp", since the dictionary
+                                    // value already ends with a space.
+                                    client.RunCommand(sync[unit_type]+" "+sync_folder);
+                                    SCPText += "Starting image update." + "\n\n";
+                                    // For X3 and /tmp/unit_fw.itb this builds: fwtool -u
+                                    // '/tmp/unit_fw.itb' --unmount-ubi-volume
+                                    string upgradeCommand = command[unit_type] + ShellQuote(base_folder + serverFileName) + flags[unit_type];
+                                    upgradeSent = true;
+                                    var cmdresponse = client.RunCommand(upgradeCommand);
+                                    SCPText += cmdresponse.Result;
+                                    // Success is decided from stderr text only, not from the
+                                    // exit status. Both messages count as the image update
+                                    // having started, and only X3 is sent an explicit reboot
+                                    // afterwards.
+                                    if (cmdresponse.Error.Contains("Firmware upgrade completed OK") ||
+                                        (cmdresponse.Error.Contains("Command failed: ubus call system sysupgrade ")))
+                                    {
+                                        Console.WriteLine(cmdresponse.Result);
+                                        SCPText += "Image Update Started!: " + cmdresponse.Result;
+                                        if (unit_type == "X3")
+                                        {
+                                            SCPText += "Unit is now rebooting." + "\n\n";
+                                            Console.WriteLine("reboot");
+                                            cmdresponse = client.RunCommand("reboot");
                                         }
                                         else
                                         {
-                                            // On a downgrade refusal the break leaves the loop
-                                            // with result still false, and the user is told to set
-                                            // the override and retry.
-                                            if (cmdresponse.Error.Contains("Use sysupgrade -F to override"))
-                                            {
-                                                SCPText += "Firmware Downgrade detected," +"\r\n" +
-                                                     "Please check the 'Override' option and retry" + "\r\n";
+                                            SCPText += "Success - unit now rebooting." + "\n\n";
 
-                                            WaitState = false;
-                                                client.Disconnect();
-                                                break;
-                                            }
-                                            WaitState = false;
-                                            SCPText += "Failed to update firmware." + "\n\n";
-                                            SCPText += cmdresponse.Error;
-                                            UpdateComplete = true;
+
                                         }
-                                        client.Disconnect();
+                                        WaitState = false;
+                                        OPKGReturnStatus = "Image update initiated!";
+                                        UpdateComplete = true;
+                                        result = true;
                                     }
+                                    else
+                                    {
+                                        // On a downgrade refusal the break leaves the loop
+                                        // with result still false, and the user is told to set
+                                        // the override and retry.
+                                        if (cmdresponse.Error.Contains("Use sysupgrade -F to override"))
+                                        {
+                                            SCPText += "Firmware Downgrade detected," +"\r\n" +
+                                                 "Please check the 'Override' option and retry" + "\r\n";
+
+                                        WaitState = false;
+                                            client.Disconnect();
+                                            break;
+                                        }
+                                        WaitState = false;
+                                        SCPText += "Failed to update firmware." + "\n\n";
+                                        SCPText += cmdresponse.Error;
+                                        UpdateComplete = true;
+                                    }
+                                    client.Disconnect();
                                 }
                             }
                         }
-                        catch (Exception ex) when (upgradeSent)
-                        {
-                            WaitState = false;
-                            OPKGReturnStatus = "Image update initiated!";
-                            SCPText += "System upgrade initiated - please wait one minute then power cycle the unit";
-
-                            MessageBox.Show("Please wait one minute then power cycle the unit!" + "\n\n", "System Upgrade", MessageBoxButton.OK);
-                        }
-                        return result;
                     }
+                    catch (Exception ex) when (upgradeSent)
+                    {
+                        WaitState = false;
+                        OPKGReturnStatus = "Image update initiated!";
+                        SCPText += "System upgrade initiated - please wait one minute then power cycle the unit";
+
+                        MessageBox.Show("Please wait one minute then power cycle the unit!" + "\n\n", "System Upgrade", MessageBoxButton.OK);
+                    }
+                    return result;
                 });
                 return result;
             }
@@ -1015,80 +1006,77 @@ namespace TeldeRa.ViewModels
                 string serverFileName_trimmed = serverFileName.EndsWith(".ipk")
                     ? serverFileName.Substring(0, serverFileName.Length - 4)
                     : serverFileName;
-                using (Session session = new Session())
+                try
                 {
-                    try
+                    if (TransferResult != null)
                     {
-                        if (TransferResult != null)
+                        foreach (TransferEventArgs transfer in TransferResult.Transfers)
                         {
-                            foreach (TransferEventArgs transfer in TransferResult.Transfers)
+                            SCPText += "Firmware package updating on unit...please wait...\n";
+
+                            WaitState = true;
+                            using (var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password))
                             {
-                                SCPText += "Firmware package updating on unit...please wait...\n";
-
-                                WaitState = true;
-                                using (var client = new SshClient(sessionOptions.HostName, sessionOptions.UserName, sessionOptions.Password))
+                                client.Connect();
+                                SCPText += "Flushing write buffer first.." + "\n\n";
+                                // The .ipk path always uses fsync and only the first
+                                // credential set, whatever unit_type is.
+                                client.RunCommand("fsync "+sync_folder);
+                                SCPText += "Starting install sequence." + "\n\n";
+                                // opkg stdout is redirected to the log file, so Result is
+                                // normally empty and the log is read back with cat after
+                                // success. Any text at all on stderr is treated as failure.
+                                SshCommand cmdresponse =
+                                    client.RunCommand(
+                                          "opkg -V2 install " + ShellQuote(base_folder + serverFileName) +
+                                          " > " + ShellQuote(base_folder + serverFileName_trimmed + ".log"));
+                                SCPText += cmdresponse.Result;
+                                if (!String.IsNullOrEmpty(cmdresponse.Error))
                                 {
-                                    client.Connect();
-                                    SCPText += "Flushing write buffer first.." + "\n\n";
-                                    // The .ipk path always uses fsync and only the first
-                                    // credential set, whatever unit_type is.
-                                    client.RunCommand("fsync "+sync_folder);
-                                    SCPText += "Starting install sequence." + "\n\n";
-                                    // opkg stdout is redirected to the log file, so Result is
-                                    // normally empty and the log is read back with cat after
-                                    // success. Any text at all on stderr is treated as failure.
-                                    SshCommand cmdresponse =
-                                        client.RunCommand(
-                                              "opkg -V2 install " + ShellQuote(base_folder + serverFileName) +
-                                              " > " + ShellQuote(base_folder + serverFileName_trimmed + ".log"));
-                                    SCPText += cmdresponse.Result;
-                                    if (!String.IsNullOrEmpty(cmdresponse.Error))
-                                    {
-                                        Console.WriteLine(cmdresponse.Error);
-                                        SCPText += "Patch Update Error!: " + cmdresponse.Error;
-                                        WaitState = false;
-                                    }
-                                    else
-                                    {
-                                        WaitState = false;
-                                        OPKGReturnStatus = "Patch update successful!";
-                                        SCPText += "Success - patch installed!" + "\n\n";
-
-                                        SshCommand cmdresponse_fsync = client.RunCommand("fsync /usr/local/bin");
-                                        SshCommand cmdresponse_fsync1 = client.RunCommand("fsync /etc/config");
-                                        SCPText = SCPText + "Flushing Buffers in /usr/local/bin/ - " + cmdresponse_fsync.Result + "\n";
-                                        SCPText = SCPText + "Flushing Buffers in /etc/config/ - " + cmdresponse_fsync1.Result + "\n";
-
-                                        // The install log is read only after a successful install.
-                                        // On failure only stderr is shown.
-                                        SshCommand cat_logfile = client.RunCommand("cat " + ShellQuote(base_folder + serverFileName_trimmed + ".log"));
-
-                                        SCPText = SCPText + "Patch update log:\n" + cat_logfile.Result + "\n";
-                                        // opkg info is queried with the file name minus .ipk. Its
-                                        // output goes to /home/<name>.info and is then read back
-                                        // with cat.
-                                        client.RunCommand("opkg info " + ShellQuote(serverFileName_trimmed) + " > " + ShellQuote("/home/" + serverFileName_trimmed +
-                                                        ".info"));
-                                        SshCommand cat_infofile = client.RunCommand("cat " + ShellQuote("/home/" + serverFileName_trimmed + ".info"));
-
-                                        SCPText = SCPText + "Patch update info:\n" + cat_infofile.Result + "\n";
-
-                                        result = true;
-                                    }
-                                    client.Disconnect();
+                                    Console.WriteLine(cmdresponse.Error);
+                                    SCPText += "Patch Update Error!: " + cmdresponse.Error;
+                                    WaitState = false;
                                 }
+                                else
+                                {
+                                    WaitState = false;
+                                    OPKGReturnStatus = "Patch update successful!";
+                                    SCPText += "Success - patch installed!" + "\n\n";
+
+                                    SshCommand cmdresponse_fsync = client.RunCommand("fsync /usr/local/bin");
+                                    SshCommand cmdresponse_fsync1 = client.RunCommand("fsync /etc/config");
+                                    SCPText = SCPText + "Flushing Buffers in /usr/local/bin/ - " + cmdresponse_fsync.Result + "\n";
+                                    SCPText = SCPText + "Flushing Buffers in /etc/config/ - " + cmdresponse_fsync1.Result + "\n";
+
+                                    // The install log is read only after a successful install.
+                                    // On failure only stderr is shown.
+                                    SshCommand cat_logfile = client.RunCommand("cat " + ShellQuote(base_folder + serverFileName_trimmed + ".log"));
+
+                                    SCPText = SCPText + "Patch update log:\n" + cat_logfile.Result + "\n";
+                                    // opkg info is queried with the file name minus .ipk. Its
+                                    // output goes to /home/<name>.info and is then read back
+                                    // with cat.
+                                    client.RunCommand("opkg info " + ShellQuote(serverFileName_trimmed) + " > " + ShellQuote("/home/" + serverFileName_trimmed +
+                                                    ".info"));
+                                    SshCommand cat_infofile = client.RunCommand("cat " + ShellQuote("/home/" + serverFileName_trimmed + ".info"));
+
+                                    SCPText = SCPText + "Patch update info:\n" + cat_infofile.Result + "\n";
+
+                                    result = true;
+                                }
+                                client.Disconnect();
                             }
                         }
-                        else
-                        {
-                            MessageBox.Show("No record of file transfer prior to update! ." + "\n\n", "Firmware Updater error", MessageBoxButton.OK);
-                        }
                     }
-                    catch (Exception)
+                    else
                     {
-                        SCPText += "Updated ERROR!";
-                        MessageBox.Show("Update on unit failed! ." + "\n\n", "Firmware Updater error", MessageBoxButton.OK);
+                        MessageBox.Show("No record of file transfer prior to update! ." + "\n\n", "Firmware Updater error", MessageBoxButton.OK);
                     }
+                }
+                catch (Exception)
+                {
+                    SCPText += "Updated ERROR!";
+                    MessageBox.Show("Update on unit failed! ." + "\n\n", "Firmware Updater error", MessageBoxButton.OK);
                 }
                 return result;
             });
